@@ -147,9 +147,9 @@ namespace NinjaTrader.NinjaScript.Indicators
             try
             {
                 // The trailing separator stops C:\data2 from matching the root C:\data as a
-                // prefix.
+                // prefix. The folder gets one too, so the root itself matches with an empty path.
                 string rootFull = Path.GetFullPath(inputRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                string folderFull = Path.GetFullPath(inputFolder);
+                string folderFull = Path.GetFullPath(inputFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                 if (folderFull.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                 {
@@ -157,7 +157,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 else
                 {
-                    relative = Path.GetFileName(folderFull);
+                    relative = Path.GetFileName(folderFull.TrimEnd(Path.DirectorySeparatorChar));
                 }
             }
             catch
@@ -183,7 +183,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             try
             {
                 string rootFull = Path.GetFullPath(inputRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                string folderFull = Path.GetFullPath(inputFolder);
+                string folderFull = Path.GetFullPath(inputFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                 if (folderFull.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                 {
@@ -191,7 +191,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 }
                 else
                 {
-                    relative = Path.GetFileName(folderFull);
+                    relative = Path.GetFileName(folderFull.TrimEnd(Path.DirectorySeparatorChar));
                 }
             }
             catch
