@@ -20,7 +20,13 @@ namespace NinjaTrader.NinjaScript.Indicators
 		private readonly TextBox inputRootBox = new TextBox();
 		private readonly TextBox outputRootBox = new TextBox();
 		private readonly TextBox folderPrefixBox = new TextBox { Text = DefaultFolderPrefix };
-		private readonly Button convertButton = new Button { Content = "Convert", Padding = new Thickness(16, 4, 16, 4), Margin = new Thickness(0, 8, 0, 8), HorizontalAlignment = HorizontalAlignment.Left };
+		private readonly Button convertButton = new Button
+		{
+			Content = "Convert",
+			Padding = new Thickness(16, 4, 16, 4),
+			Margin = new Thickness(0, 8, 0, 8),
+			HorizontalAlignment = HorizontalAlignment.Left
+		};
 		private readonly TextBox logBox = new TextBox
 		{
 			IsReadOnly = true,

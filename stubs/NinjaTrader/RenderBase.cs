@@ -1,6 +1,6 @@
 // Stand-in for NinjaTrader 8, the host program that loads this NinjaScript folder. It holds only
 // the host members that the indicator and its generated code call; NinjaTrader itself supplies
-// the real ones, and its licence check. This one always refuses.
+// the real ones. Its licence check, VendorLicense, always refuses.
 using System;
 using System.Windows.Threading;
 using NinjaTrader.NinjaScript;
