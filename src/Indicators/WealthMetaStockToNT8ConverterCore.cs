@@ -137,13 +137,11 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         /// <summary>
-        /// Mirrors the input folder's path under inputRoot in outputRoot, and prefixes each
-        /// segment. For example root C:\in and folder C:\in\US\NYSE with prefix "MS_" give
-        /// outputRoot\MS_US\MS_NYSE. A folder outside the root keeps only its last name.
+        /// The input folder's path below inputRoot, empty for the root itself. A folder outside
+        /// the root gives only its last name.
         /// </summary>
-        private static string BuildOutputFolder(string inputFolder, string inputRoot, string outputRoot, string folderPrefix)
+        private static string GetRelativeInputPath(string inputFolder, string inputRoot)
         {
-            string relative;
             try
             {
                 // The trailing separator stops C:\data2 from matching the root C:\data as a
@@ -153,17 +151,27 @@ namespace NinjaTrader.NinjaScript.Indicators
 
                 if (folderFull.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                 {
-                    relative = folderFull.Substring(rootFull.Length);
+                    return folderFull.Substring(rootFull.Length);
                 }
                 else
                 {
-                    relative = Path.GetFileName(folderFull.TrimEnd(Path.DirectorySeparatorChar));
+                    return Path.GetFileName(folderFull.TrimEnd(Path.DirectorySeparatorChar));
                 }
             }
             catch
             {
-                relative = Path.GetFileName(inputFolder);
+                return Path.GetFileName(inputFolder);
             }
+        }
+
+        /// <summary>
+        /// Mirrors the input folder's path under inputRoot in outputRoot, and prefixes each
+        /// segment. For example root C:\in and folder C:\in\US\NYSE with prefix "MS_" give
+        /// outputRoot\MS_US\MS_NYSE. A folder outside the root keeps only its last name.
+        /// </summary>
+        private static string BuildOutputFolder(string inputFolder, string inputRoot, string outputRoot, string folderPrefix)
+        {
+            string relative = GetRelativeInputPath(inputFolder, inputRoot);
 
             var safeParts = relative
                 .Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
@@ -179,25 +187,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         /// </summary>
         private static string GetRelativeFolderIdentity(string inputFolder, string inputRoot, string folderPrefix)
         {
-            string relative;
-            try
-            {
-                string rootFull = Path.GetFullPath(inputRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                string folderFull = Path.GetFullPath(inputFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-
-                if (folderFull.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
-                {
-                    relative = folderFull.Substring(rootFull.Length);
-                }
-                else
-                {
-                    relative = Path.GetFileName(folderFull.TrimEnd(Path.DirectorySeparatorChar));
-                }
-            }
-            catch
-            {
-                relative = Path.GetFileName(inputFolder);
-            }
+            string relative = GetRelativeInputPath(inputFolder, inputRoot);
 
             var parts = relative
                 .Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
