@@ -93,6 +93,9 @@ namespace NinjaTrader.Custom.Tests
             });
             File.WriteAllText(Path.Combine(input, "b.txt"), "BBB;D;20240102;0;20;21;19;20.5;300\n");
             File.WriteAllText(Path.Combine(input, "c.TXT"), "CCC\tD\t20240102\t0\t30\t31\t29\t30.5\t400\n");
+            // A header that names no period, or no volume: the bars are daily, with volume 0.
+            File.WriteAllText(Path.Combine(input, "d.csv"), "<TICKER>,<DTYYYYMMDD>,<OPEN>,<HIGH>,<LOW>,<CLOSE>,<VOL>\nDDD,20240102,40,41,39,40.5,500\n");
+            File.WriteAllText(Path.Combine(input, "e.csv"), "<TICKER>,<PER>,<DTYYYYMMDD>,<OPEN>,<HIGH>,<LOW>,<CLOSE>\nEEE,D,20240102,50,51,49,50.5\n");
 
             WealthMetaStockToNT8ConverterCore.WealthConvertResult result = Convert(input, input);
 
@@ -100,8 +103,10 @@ namespace NinjaTrader.Custom.Tests
                 File.ReadAllLines(Path.Combine(outputRoot, "AAA.Last.txt")));
             Assert.Equal(new[] { "20240102;20;21;19;20.5;300" }, File.ReadAllLines(Path.Combine(outputRoot, "BBB.Last.txt")));
             Assert.Equal(new[] { "20240102;30;31;29;30.5;400" }, File.ReadAllLines(Path.Combine(outputRoot, "CCC.Last.txt")));
-            Assert.Equal(3, result.FilesWritten);
-            Assert.Equal(4, result.TotalBars);
+            Assert.Equal(new[] { "20240102;40;41;39;40.5;500" }, File.ReadAllLines(Path.Combine(outputRoot, "DDD.Last.txt")));
+            Assert.Equal(new[] { "20240102;50;51;49;50.5;0" }, File.ReadAllLines(Path.Combine(outputRoot, "EEE.Last.txt")));
+            Assert.Equal(5, result.FilesWritten);
+            Assert.Equal(6, result.TotalBars);
         }
 
         [Fact]

@@ -235,7 +235,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (IsMetaStockAsciiFolder(inputFolder))
             {
                 hasAscii = true;
-                var ascii = ParseAsciiFolder(inputFolder);
+                var ascii = ParseAsciiFolder(inputFolder, logger);
 
                 foreach (var kv in ascii)
                 {
@@ -876,7 +876,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             return bars;
         }
 
-        private static Dictionary<string, Dictionary<int, WealthBar>> ParseAsciiFolder(string folder)
+        private static Dictionary<string, Dictionary<int, WealthBar>> ParseAsciiFolder(string folder, StatusLogger logger)
         {
             var series = new Dictionary<string, Dictionary<int, WealthBar>>(StringComparer.OrdinalIgnoreCase);
 
@@ -886,8 +886,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 {
                     ParseAsciiFile(filePath, series);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    if (logger != null)
+                        logger("ASCII file not fully read: " + filePath + " | " + ex.Message);
                 }
             }
 
@@ -967,7 +969,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         private static AsciiColumnMap BuildAsciiColumnMap(string headerLine, char delimiter)
         {
-            var map = new AsciiColumnMap();
+            // The optional columns that the header does not name are absent, so they read as
+            // empty instead of at their default places.
+            var map = new AsciiColumnMap { Per = -1, Time = -1, Vol = -1 };
             string[] parts = SplitDelimitedLine(headerLine, delimiter);
 
             for (int i = 0; i < parts.Length; i++)
