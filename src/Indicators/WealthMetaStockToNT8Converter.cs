@@ -88,7 +88,7 @@ namespace NinjaTrader.NinjaScript.Indicators
 						window = new WealthMetaStockToNT8ConverterWindow();
 						// Resetting under the same lock lets the next activation open a fresh
 						// window after the user closes this one.
-						window.Closed += (param, args) => { lock (locker) { window = null; } };
+						window.Closed += (sender, args) => { lock (locker) { window = null; } };
 						window.Show();
 					}
 				}));

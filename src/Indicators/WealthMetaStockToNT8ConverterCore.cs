@@ -454,7 +454,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             if (string.IsNullOrWhiteSpace(originalSymbol))
                 return string.Empty;
 
-            var make = new StringBuilder(originalSymbol.Length);
+            var sb = new StringBuilder(originalSymbol.Length);
 
             string cleanOriginal = originalSymbol.Trim();
 
@@ -462,10 +462,10 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 char c = cleanOriginal[i];
                 if (char.IsLetterOrDigit(c))
-                    make.Append(c);
+                    sb.Append(c);
             }
 
-            string result = make.ToString().Trim();
+            string result = sb.ToString().Trim();
             if (string.IsNullOrWhiteSpace(result))
                 result = "Instrument";
 
