@@ -825,7 +825,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // The first 28-byte record is a header, not a bar. Its count includes that header,
                 // so the number of bars is one less, floored at zero when the count is 0.
                 ushort numRecords = ReadUInt16LE(first, 2);
-                int realRecords = Math.Max(0, (int)numRecords - 1);
+                int realRecords = Math.Max(0, numRecords - 1);
 
                 byte[] rec = new byte[28];
 
