@@ -1226,8 +1226,8 @@ namespace NinjaTrader.NinjaScript.Indicators
 
         /// <summary>
         /// Column positions for the headerless layout:
-        /// TICKER,PER,DTYYYYMMDD,TIME,OPEN,HIGH,LOW,CLOSE,VOL. A header line overrides only the
-        /// columns it names.
+        /// TICKER,PER,DTYYYYMMDD,TIME,OPEN,HIGH,LOW,CLOSE,VOL. A header line sets the columns it
+        /// names; PER, TIME and VOL that it does not name are absent, the others keep these places.
         /// </summary>
         internal class AsciiColumnMap
         {
